@@ -330,8 +330,8 @@ namespace IxraTix.App
             MouseButton.Left => VirtualKey.LButton,
             MouseButton.Right => VirtualKey.RButton,
             MouseButton.Middle => VirtualKey.MButton,
-            MouseButton.X1 => VirtualKey.XButton1,
-            MouseButton.X2 => VirtualKey.XButton2,
+            MouseButton.XButton1 => VirtualKey.XButton1,
+            MouseButton.XButton2 => VirtualKey.XButton2,
             _ => VirtualKey.None
         };
 

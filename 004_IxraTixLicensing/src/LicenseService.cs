@@ -41,7 +41,7 @@ public class LicenseService : ILicenseService
     {
         LicenseState.Licensed => true,
         LicenseState.TrialActive => true,
-        LicenseState.Grace => true,
+        LicenseState.Offline => true,
         _ => false
     };
 
@@ -168,7 +168,7 @@ public class LicenseService : ILicenseService
 
             if (hoursSinceLastValidation < CACHE_GRACE_HOURS && _consecutiveFailures < MAX_CONSECUTIVE_FAILURES)
             {
-                _currentState = LicenseState.Grace;
+                _currentState = LicenseState.Offline;
                 _trialDaysRemaining = cache.TrialDaysRemaining;
                 _activeLicenseKey = cache.LicenseKey;
             }

@@ -6,6 +6,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using IxraTix.Core.Interfaces;
 using IxraTix.Core.Models;
+using KeyEventArgs = System.Windows.Input.KeyEventArgs;
+using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 
 namespace IxraTix.App.Views
 {
@@ -117,9 +119,9 @@ namespace IxraTix.App.Views
             {
                 VirtualKey.Shift => 1,
                 VirtualKey.Control => 2,
-                VirtualKey.Menu => 3,
-                VirtualKey.LeftButton => 4,
-                VirtualKey.RightButton => 5,
+                VirtualKey.Alt => 3,
+                VirtualKey.LButton => 4,
+                VirtualKey.RButton => 5,
                 _ => 0
             };
 
@@ -137,7 +139,7 @@ namespace IxraTix.App.Views
             TriggerTypeCombo.SelectedIndex = 0;
             _triggerType = TriggerType.Keyboard;
 
-            _capturedKey = VirtualKey.Unknown;
+            _capturedKey = VirtualKey.None;
             _capturedMouseButton = null;
             _isCapturing = false;
             CaptureButton.Content = "Click to capture input";
@@ -190,7 +192,7 @@ namespace IxraTix.App.Views
 
             _triggerType = TriggerTypeCombo.SelectedIndex == 0
                 ? TriggerType.Keyboard
-                : TriggerType.Mouse;
+                : TriggerType.MouseButton;
 
             CaptureButton.Content = "Click to capture input";
             CaptureInstructionText.Text = _triggerType == TriggerType.Keyboard
@@ -198,7 +200,7 @@ namespace IxraTix.App.Views
                 : "Click the button below, then click a mouse button";
 
             // Reset captured input
-            _capturedKey = VirtualKey.Unknown;
+            _capturedKey = VirtualKey.None;
             _capturedMouseButton = null;
         }
 
@@ -238,7 +240,7 @@ namespace IxraTix.App.Views
 
         private async void CaptureButton_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
-            if (!_isCapturing || _triggerType != TriggerType.Mouse) return;
+            if (!_isCapturing || _triggerType != TriggerType.MouseButton) return;
 
             // A button outside these five maps to null. Capture then stays active and the event is
             // left unhandled.
@@ -445,9 +447,9 @@ namespace IxraTix.App.Views
             {
                 1 => VirtualKey.Shift,
                 2 => VirtualKey.Control,
-                3 => VirtualKey.Menu,
-                4 => VirtualKey.LeftButton,
-                5 => VirtualKey.RightButton,
+                3 => VirtualKey.Alt,
+                4 => VirtualKey.LButton,
+                5 => VirtualKey.RButton,
                 _ => null
             };
         }
@@ -486,14 +488,14 @@ namespace IxraTix.App.Views
             if (_profile == null) return;
 
             // Validate input
-            if (_triggerType == TriggerType.Keyboard && _capturedKey == VirtualKey.Unknown)
+            if (_triggerType == TriggerType.Keyboard && _capturedKey == VirtualKey.None)
             {
                 MessageBox.Show("Please capture a key first.", "Missing Input",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
-            if (_triggerType == TriggerType.Mouse && _capturedMouseButton == null)
+            if (_triggerType == TriggerType.MouseButton && _capturedMouseButton == null)
             {
                 MessageBox.Show("Please capture a mouse button first.", "Missing Input",
                     MessageBoxButton.OK, MessageBoxImage.Warning);

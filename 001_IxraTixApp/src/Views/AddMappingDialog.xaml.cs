@@ -5,6 +5,7 @@ using System.Windows.Input;
 using IxraTix.Core.Models;
 using IxraTix.Core.Interfaces;
 using MouseButton = IxraTix.Core.Interfaces.MouseButton;
+using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 
 namespace IxraTix.App.Views
 {
@@ -12,7 +13,7 @@ namespace IxraTix.App.Views
     {
         public KeyMapping Mapping { get; private set; } = new KeyMapping();
         private bool _isCapturing = false;
-        private TriggerType _triggerType = TriggerType.Key;
+        private TriggerType _triggerType = TriggerType.Keyboard;
         private VirtualKey _capturedKey;
         private MouseButton? _capturedMouseButton;
 
@@ -55,7 +56,7 @@ namespace IxraTix.App.Views
             if (CaptureButton == null) return;
             
             // Index 0 is "Keyboard Key" in the XAML item order; any other index means mouse.
-            _triggerType = TriggerTypeCombo.SelectedIndex == 0 ? TriggerType.Key : TriggerType.MouseButton;
+            _triggerType = TriggerTypeCombo.SelectedIndex == 0 ? TriggerType.Keyboard : TriggerType.MouseButton;
             CaptureButton.Content = "Click to capture input";
             // Both captures are cleared so Add_Click cannot accept a key or button captured under
             // the other trigger type.
@@ -73,7 +74,7 @@ namespace IxraTix.App.Views
 
         private void CaptureButton_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            if (!_isCapturing || _triggerType != TriggerType.Key) return;
+            if (!_isCapturing || _triggerType != TriggerType.Keyboard) return;
 
             // WPF Key is converted to the Win32 virtual-key code and cast to VirtualKey; a value
             // of 0 counts as "nothing captured" in Add_Click.
@@ -97,8 +98,8 @@ namespace IxraTix.App.Views
                 System.Windows.Input.MouseButton.Left => MouseButton.Left,
                 System.Windows.Input.MouseButton.Right => MouseButton.Right,
                 System.Windows.Input.MouseButton.Middle => MouseButton.Middle,
-                System.Windows.Input.MouseButton.XButton1 => MouseButton.X1,
-                System.Windows.Input.MouseButton.XButton2 => MouseButton.X2,
+                System.Windows.Input.MouseButton.XButton1 => MouseButton.XButton1,
+                System.Windows.Input.MouseButton.XButton2 => MouseButton.XButton2,
                 _ => null
             };
 
@@ -139,13 +140,13 @@ namespace IxraTix.App.Views
 
         private void Add_Click(object sender, RoutedEventArgs e)
         {
-            var hasInput = (_triggerType == TriggerType.Key && _capturedKey != 0) ||
+            var hasInput = (_triggerType == TriggerType.Keyboard && _capturedKey != 0) ||
                           (_triggerType == TriggerType.MouseButton && _capturedMouseButton.HasValue);
 
             if (!hasInput)
             {
                 MessageBox.Show(
-                    $"Please capture a {(_triggerType == TriggerType.Key ? "key" : "mouse button")} first.",
+                    $"Please capture a {(_triggerType == TriggerType.Keyboard ? "key" : "mouse button")} first.",
                     "Missing Input", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
@@ -177,8 +178,8 @@ namespace IxraTix.App.Views
                 1 => VirtualKey.Shift,   // VK_SHIFT
                 2 => VirtualKey.Control, // VK_CONTROL
                 3 => VirtualKey.Alt,     // VK_MENU (alt)
-                4 => VirtualKey.LeftButton, // For mouse: use left mouse as modifier
-                5 => VirtualKey.RightButton, // For mouse: use right mouse as modifier
+                4 => VirtualKey.LButton, // For mouse: use left mouse as modifier
+                5 => VirtualKey.RButton, // For mouse: use right mouse as modifier
                 _ => null
             };
         }

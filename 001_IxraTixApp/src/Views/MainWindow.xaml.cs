@@ -73,7 +73,7 @@ public partial class MainWindow : Window
             // alive until shutdown because OnClosing cancels every close.
             Dispatcher.Invoke(() =>
             {
-                if (args.ChangeType == StateChangeType.LicenseStateChanged)
+                if (args.ChangeType == StateChangeType.LicenseChanged)
                     UpdateLicenseStatus();
             });
         };
@@ -129,7 +129,7 @@ public partial class MainWindow : Window
                 ActivateLicenseButton.Visibility = Visibility.Visible;
                 break;
                 
-            case LicenseState.Trial:
+            case LicenseState.TrialActive:
                 LicenseBanner.Visibility = Visibility.Visible;
                 LicenseBanner.Background = new System.Windows.Media.SolidColorBrush(
                     System.Windows.Media.Color.FromRgb(245, 166, 35)); // Orange
@@ -139,7 +139,7 @@ public partial class MainWindow : Window
                 ActivateLicenseButton.Visibility = Visibility.Visible;
                 break;
                 
-            case LicenseState.Expired:
+            case LicenseState.TrialExpired:
                 LicenseBanner.Visibility = Visibility.Visible;
                 LicenseBanner.Background = new System.Windows.Media.SolidColorBrush(
                     System.Windows.Media.Color.FromRgb(231, 76, 60)); // Red
@@ -149,7 +149,7 @@ public partial class MainWindow : Window
                 ActivateLicenseButton.Visibility = Visibility.Visible;
                 break;
 
-            case LicenseState.Revoked:
+            case LicenseState.LicenseRevoked:
                 LicenseBanner.Visibility = Visibility.Visible;
                 LicenseBanner.Background = new System.Windows.Media.SolidColorBrush(
                     System.Windows.Media.Color.FromRgb(231, 76, 60)); // Red
@@ -159,7 +159,7 @@ public partial class MainWindow : Window
                 ActivateLicenseButton.Visibility = Visibility.Visible;
                 break;
 
-            case LicenseState.OfflineLocked:
+            case LicenseState.Offline:
                 LicenseBanner.Visibility = Visibility.Visible;
                 LicenseBanner.Background = new System.Windows.Media.SolidColorBrush(
                     System.Windows.Media.Color.FromRgb(243, 156, 18)); // Amber
@@ -390,11 +390,16 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Previews the chosen pattern only when the user changes it, not during a list rebuild.
+    /// Saves and previews the chosen pattern only when the user changes it, not during a list
+    /// rebuild.
     /// </summary>
     private async void HapticPattern_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (_isRefreshingMappings) return;
+
+        // The two-way SelectedValue binding has already written the pattern into the mapping.
+        if (_selectedProfile != null)
+            App.ProfileManager.UpdateProfile(_selectedProfile);
 
         var combo = sender as ComboBox;
         // A null, empty or whitespace-only Id skips the preview.

@@ -26,7 +26,8 @@ public class MappingViewModel
         : GetMouseButtonDisplay(_mapping.TriggerMouseButton);
 
     /// <summary>
-    /// A null or unlisted button shows "Unknown"; X1 and X2 are shown as "Mouse 4" and "Mouse 5".
+    /// A null or unlisted button shows "Unknown"; XButton1 and XButton2 are shown as "Mouse 4"
+    /// and "Mouse 5".
     /// </summary>
     private static string GetMouseButtonDisplay(Core.Interfaces.MouseButton? button)
     {
@@ -35,8 +36,8 @@ public class MappingViewModel
             Core.Interfaces.MouseButton.Left => "Left Click",
             Core.Interfaces.MouseButton.Right => "Right Click",
             Core.Interfaces.MouseButton.Middle => "Middle Click",
-            Core.Interfaces.MouseButton.X1 => "Mouse 4",
-            Core.Interfaces.MouseButton.X2 => "Mouse 5",
+            Core.Interfaces.MouseButton.XButton1 => "Mouse 4",
+            Core.Interfaces.MouseButton.XButton2 => "Mouse 5",
             _ => "Unknown"
         };
     }

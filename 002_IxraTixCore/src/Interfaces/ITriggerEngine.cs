@@ -3,52 +3,56 @@ using IxraTix.Core.Models;
 namespace IxraTix.Core.Interfaces;
 
 /// <summary>
-/// Interface for the trigger engine that converts input events into haptic feedback.
-/// 
-/// Manages the logic for:
-/// - Checking held modifier keys for modifier+key combinations
-/// - Repeat-while-held behavior for TriggerOnHold
-/// - Per-mapping cooldown tracking
+/// Interface for the trigger detection and haptic event generation engine.
+/// Processes input events and matches them against the active profile.
 /// </summary>
 public interface ITriggerEngine
 {
     /// <summary>
-    /// Event raised when a haptic pattern should be triggered.
+    /// Event fired when a trigger matches and a haptic event should occur.
     /// </summary>
     event EventHandler<HapticTriggeredEventArgs>? HapticTriggered;
 
     /// <summary>
-    /// Whether the trigger engine is currently enabled.
+    /// Gets whether the engine is currently enabled and processing.
     /// </summary>
     bool IsEnabled { get; }
 
     /// <summary>
-    /// Current active profile for trigger mapping.
+    /// Gets the currently active profile.
     /// </summary>
     GameProfile? ActiveProfile { get; }
 
     /// <summary>
-    /// Sets the enabled state of the trigger engine.
+    /// Processes a keyboard event.
     /// </summary>
-    void SetEnabled(bool enabled);
-
-    /// <summary>
-    /// Sets the active profile for trigger mapping.
-    /// </summary>
-    void SetActiveProfile(GameProfile? profile);
-
-    /// <summary>
-    /// Resets all tracking state (cooldowns, hold repeats).
-    /// </summary>
-    void Reset();
-
-    /// <summary>
-    /// Processes a keyboard key event.
-    /// </summary>
+    /// <param name="key">The virtual key that was pressed or released</param>
+    /// <param name="isDown">True if pressed, false if released</param>
+    /// <param name="modifiers">Current modifier keys (Ctrl, Shift, Alt, Win)</param>
     void ProcessKeyEvent(VirtualKey key, bool isDown, HashSet<VirtualKey> modifiers);
 
     /// <summary>
     /// Processes a mouse button event.
     /// </summary>
+    /// <param name="button">The mouse button that was pressed or released</param>
+    /// <param name="isDown">True if pressed, false if released</param>
+    /// <param name="modifiers">Current modifier keys (Ctrl, Shift, Alt, Win)</param>
     void ProcessMouseEvent(MouseButton button, bool isDown, HashSet<VirtualKey> modifiers);
+
+    /// <summary>
+    /// Sets the active profile for trigger matching.
+    /// </summary>
+    /// <param name="profile">The profile to activate, or null to clear</param>
+    void SetActiveProfile(GameProfile? profile);
+
+    /// <summary>
+    /// Enables or disables trigger processing.
+    /// </summary>
+    /// <param name="enabled">Whether to enable the engine</param>
+    void SetEnabled(bool enabled);
+
+    /// <summary>
+    /// Resets the engine, clearing state and cooldown timestamps.
+    /// </summary>
+    void Reset();
 }

@@ -11,11 +11,3 @@ public class StateChangedEventArgs : EventArgs
     public AppState? NewState { get; init; }
     public StateChangeType ChangeType { get; init; }
 }
-
-public enum StateChangeType
-{
-    MasterEnabled,
-    ActiveProfile,
-    LicenseState,
-    PluginConnected
-}
