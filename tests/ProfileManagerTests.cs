@@ -9,7 +9,11 @@ public class ProfileManagerTests : IDisposable
     private const string ShooterPath = @"C:\Games\Shooter\Shooter.exe";
     private readonly string _path = Path.Combine(Path.GetTempPath(), $"ixratix-profiles-{Guid.NewGuid()}.json");
 
-    public void Dispose() => File.Delete(_path);
+    public void Dispose()
+    {
+        File.Delete(_path);
+        File.Delete(_path + ".bak");
+    }
 
     [Fact]
     public void ProfileWithMappingIsReadBackByNewManager()
@@ -75,13 +79,16 @@ public class ProfileManagerTests : IDisposable
     }
 
     [Fact]
-    public void UnreadableFileLoadsAsNoProfiles()
+    public void UnreadableFileLoadsAsNoProfilesAndIsKeptAtTheNextSave()
     {
-        File.WriteAllText(_path, "{ this is not a profile list");
+        const string unreadable = "{ this is not a profile list";
+        File.WriteAllText(_path, unreadable);
         var manager = new ProfileManager(_path);
 
         manager.LoadProfiles();
 
         Assert.Empty(manager.Profiles);
+        manager.CreateProfile(ShooterPath, "Shooter");
+        Assert.Equal(unreadable, File.ReadAllText(_path + ".bak"));
     }
 }

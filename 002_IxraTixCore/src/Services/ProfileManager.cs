@@ -14,6 +14,7 @@ public class ProfileManager : IProfileManager
     private readonly object _lock = new();
     private List<GameProfile> _profiles = new();
     private GameProfile? _activeProfile;
+    private bool _keepUnreadFile;
 
     public event EventHandler<ProfileChangedEventArgs>? ProfilesChanged;
     public event EventHandler<ProfileChangedEventArgs>? ActiveProfileChanged;
@@ -61,7 +62,7 @@ public class ProfileManager : IProfileManager
             }
 
             // A missing, empty, null-literal or unreadable file all yield an empty list rather
-            // than an exception.
+            // than an exception. An unreadable file is kept as profiles.json.bak at the next save.
             try
             {
                 var json = File.ReadAllText(_profilesPath);
@@ -71,6 +72,7 @@ public class ProfileManager : IProfileManager
             catch
             {
                 _profiles = new List<GameProfile>();
+                _keepUnreadFile = true;
             }
         }
     }
@@ -81,6 +83,9 @@ public class ProfileManager : IProfileManager
         {
             var options = new JsonSerializerOptions { WriteIndented = true };
             var json = JsonSerializer.Serialize(_profiles, options);
+            if (_keepUnreadFile && File.Exists(_profilesPath))
+                File.Copy(_profilesPath, _profilesPath + ".bak", overwrite: true);
+            _keepUnreadFile = false;
             // The whole file is rewritten on every save.
             File.WriteAllText(_profilesPath, json);
         }
