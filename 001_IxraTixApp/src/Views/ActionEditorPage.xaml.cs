@@ -221,8 +221,9 @@ namespace IxraTix.App.Views
             if (!_isCapturing || _triggerType != TriggerType.Keyboard) return;
 
             // The Win32 virtual-key code from KeyInterop is cast straight to VirtualKey, so that
-            // enum's values are taken as Win32 codes.
-            _capturedKey = (VirtualKey)KeyInterop.VirtualKeyFromKey(e.Key);
+            // enum's values are taken as Win32 codes. Alt and F10 arrive as Key.System, with the
+            // pressed key in SystemKey.
+            _capturedKey = (VirtualKey)KeyInterop.VirtualKeyFromKey(e.Key == Key.System ? e.SystemKey : e.Key);
             CaptureButton.Content = $"✓ Captured: {_capturedKey}";
             CaptureInstructionText.Text = "Testing haptic feedback...";
             // Capture ends before the preview is awaited, so a second key press during playback
@@ -321,6 +322,9 @@ namespace IxraTix.App.Views
             // 400.
             if (cooldown < 50) cooldown = 100; // Minimum interval for hold test
 
+            // Handled before the first await, while the press is still being routed.
+            e.Handled = true;
+
             // Fire immediately
             await TriggerHapticPreview();
 
@@ -349,8 +353,6 @@ namespace IxraTix.App.Views
                 }
                 catch { }
             });
-
-            e.Handled = true;
         }
 
         private void TestHapticButton_PreviewMouseUp(object sender, MouseButtonEventArgs e)

@@ -77,8 +77,9 @@ namespace IxraTix.App.Views
             if (!_isCapturing || _triggerType != TriggerType.Keyboard) return;
 
             // WPF Key is converted to the Win32 virtual-key code and cast to VirtualKey; a value
-            // of 0 counts as "nothing captured" in Add_Click.
-            _capturedKey = (VirtualKey)KeyInterop.VirtualKeyFromKey(e.Key);
+            // of 0 counts as "nothing captured" in Add_Click. Alt and F10 arrive as Key.System,
+            // with the pressed key in SystemKey.
+            _capturedKey = (VirtualKey)KeyInterop.VirtualKeyFromKey(e.Key == Key.System ? e.SystemKey : e.Key);
             CaptureButton.Content = _capturedKey.ToString();
             _isCapturing = false;
             // Marking the key handled keeps it from also acting as normal input on the button or

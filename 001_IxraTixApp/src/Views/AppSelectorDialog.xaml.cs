@@ -43,8 +43,8 @@ namespace IxraTix.App.Views
                         if (!string.IsNullOrEmpty(processPath))
                         {
                             // Skip system apps and duplicates
-                            if (processPath.Contains("\\Windows\\") || 
-                                processPath.Contains("\\System32\\") ||
+                            if (processPath.Contains("\\Windows\\", StringComparison.OrdinalIgnoreCase) || 
+                                processPath.Contains("\\System32\\", StringComparison.OrdinalIgnoreCase) ||
                                 processedPaths.Contains(processPath))
                                 continue;
 
@@ -70,6 +70,7 @@ namespace IxraTix.App.Views
                     }
                 }
                 catch { }
+                finally { process.Dispose(); }
             }
 
             // Sort and display

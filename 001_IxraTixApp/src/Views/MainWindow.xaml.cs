@@ -68,10 +68,11 @@ public partial class MainWindow : Window
         // Subscribe to license state changes so UI updates when trial expires or license revalidated
         App.StateManager.StateChanged += (s, args) =>
         {
-            // The handler writes to controls, which only the UI thread may touch. Invoke lets the
-            // event be raised from any thread. The subscription is never removed; the window stays
-            // alive until shutdown because OnClosing cancels every close.
-            Dispatcher.Invoke(() =>
+            // The handler writes to controls, which only the UI thread may touch. InvokeAsync lets
+            // the event be raised from any thread without waiting for the UI thread while the
+            // raiser holds its lock. The subscription is never removed; the window stays alive
+            // until shutdown because OnClosing cancels every close.
+            Dispatcher.InvokeAsync(() =>
             {
                 if (args.ChangeType == StateChangeType.LicenseChanged)
                     UpdateLicenseStatus();
@@ -442,6 +443,7 @@ public partial class MainWindow : Window
             }
 
             _selectedProfile.ExecutablePath = dialog.SelectedPath;
+            _selectedProfile.ProcessName = GameProfile.ExtractProcessName(dialog.SelectedPath);
             // The name comes from the file name only, unlike AddProfile_Click, which tries
             // ProductName first.
             _selectedProfile.DisplayName = Path.GetFileNameWithoutExtension(dialog.SelectedPath);
@@ -450,7 +452,10 @@ public partial class MainWindow : Window
             ProfileNameText.Text = _selectedProfile.DisplayName;
             ProfilePathText.Text = _selectedProfile.ExecutablePath;
             
+            var edited = _selectedProfile;
             RefreshProfileList();
+            // Runs after the refresh, which has just cleared the selection.
+            ProfileList.SelectedItem = edited;
         }
     }
 
