@@ -17,6 +17,7 @@ namespace IxraTix.IPC
         private readonly HttpClient _httpClient;
         private readonly string _baseUrl;
         private readonly Timer _connectionCheckTimer;
+        private readonly object _stateLock = new();
         private bool _isConnected;
         private bool _disposed;
 
@@ -118,15 +119,19 @@ namespace IxraTix.IPC
         private void UpdateConnectionState(bool isConnected, string? errorMessage = null)
         {
             // The event fires only on a change of state, and _isConnected starts false, so a
-            // failure before the first success raises nothing.
-            if (_isConnected != isConnected)
+            // failure before the first success raises nothing. The lock keeps the timer and the
+            // callers' checks, sets and events in one order.
+            lock (_stateLock)
             {
-                _isConnected = isConnected;
-                ConnectionStateChanged?.Invoke(this, new ConnectionStateChangedEventArgs
+                if (_isConnected != isConnected)
                 {
-                    IsConnected = isConnected,
-                    ErrorMessage = errorMessage
-                });
+                    _isConnected = isConnected;
+                    ConnectionStateChanged?.Invoke(this, new ConnectionStateChangedEventArgs
+                    {
+                        IsConnected = isConnected,
+                        ErrorMessage = errorMessage
+                    });
+                }
             }
         }
 
