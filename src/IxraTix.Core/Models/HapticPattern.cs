@@ -1,6 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
-
 namespace IxraTix.Core.Models;
 
 /// <summary>

@@ -1,18 +1,21 @@
+using IxraTix.Core.Interfaces;
+using IxraTix.Core.Models;
+
 namespace IxraTix.Core.State;
 
 /// <summary>
 /// Thread-safe application state manager.
 /// </summary>
-public class StateManager : Interfaces.IStateManager
+public class StateManager : IStateManager
 {
     private readonly object _lock = new();
-    private Models.AppState _state = new();
+    private AppState _state = new();
 
     /// <inheritdoc />
-    public event EventHandler<Interfaces.StateChangedEventArgs>? StateChanged;
+    public event EventHandler<StateChangedEventArgs>? StateChanged;
 
     /// <inheritdoc />
-    public Models.AppState State
+    public AppState State
     {
         get
         {
@@ -34,12 +37,12 @@ public class StateManager : Interfaces.IStateManager
             // Snapshot taken before mutating so PreviousState reflects the old values.
             var previous = _state.Clone();
             _state.MasterEnabled = enabled;
-            OnStateChanged(previous, _state.Clone(), Interfaces.StateChangeType.MasterToggle);
+            OnStateChanged(previous, _state.Clone(), StateChangeType.MasterToggle);
         }
     }
 
     /// <inheritdoc />
-    public void SetActiveProfile(Models.GameProfile? profile)
+    public void SetActiveProfile(GameProfile? profile)
     {
         lock (_lock)
         {
@@ -50,12 +53,12 @@ public class StateManager : Interfaces.IStateManager
 
             var previous = _state.Clone();
             _state.ActiveProfile = profile;
-            OnStateChanged(previous, _state.Clone(), Interfaces.StateChangeType.ProfileChanged);
+            OnStateChanged(previous, _state.Clone(), StateChangeType.ProfileChanged);
         }
     }
 
     /// <inheritdoc />
-    public void UpdateLicenseState(Interfaces.LicenseState state, int trialDaysRemaining = 0)
+    public void UpdateLicenseState(LicenseState state, int trialDaysRemaining = 0)
     {
         lock (_lock)
         {
@@ -64,7 +67,7 @@ public class StateManager : Interfaces.IStateManager
             var previous = _state.Clone();
             _state.LicenseState = state;
             _state.TrialDaysRemaining = trialDaysRemaining;
-            OnStateChanged(previous, _state.Clone(), Interfaces.StateChangeType.LicenseChanged);
+            OnStateChanged(previous, _state.Clone(), StateChangeType.LicenseChanged);
         }
     }
 
@@ -78,7 +81,7 @@ public class StateManager : Interfaces.IStateManager
 
             var previous = _state.Clone();
             _state.IsPluginConnected = isConnected;
-            OnStateChanged(previous, _state.Clone(), Interfaces.StateChangeType.PluginConnection);
+            OnStateChanged(previous, _state.Clone(), StateChangeType.PluginConnection);
         }
     }
 
@@ -87,9 +90,9 @@ public class StateManager : Interfaces.IStateManager
     /// thread and listeners see changes in order. A handler may call back into this class on the
     /// same thread, but must not wait on another thread that needs the lock.
     /// </summary>
-    private void OnStateChanged(Models.AppState previous, Models.AppState current, Interfaces.StateChangeType changeType)
+    private void OnStateChanged(AppState previous, AppState current, StateChangeType changeType)
     {
-        StateChanged?.Invoke(this, new Interfaces.StateChangedEventArgs
+        StateChanged?.Invoke(this, new StateChangedEventArgs
         {
             PreviousState = previous,
             NewState = current,
