@@ -89,23 +89,23 @@ namespace IxraTix.App
             AppDomain.CurrentDomain.UnhandledException += (s, args) =>
             {
                 var ex = args.ExceptionObject as Exception;
-                try { System.IO.File.WriteAllText(crashLogPath, $"Unhandled Exception:\n{ex?.ToString() ?? "Unknown"}"); } catch { }
-                System.Windows.MessageBox.Show($"Fatal Error:\n{ex?.Message}\n\nSee crash.log in %LocalAppData%\\IxraTix for details", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                try { File.WriteAllText(crashLogPath, $"Unhandled Exception:\n{ex?.ToString() ?? "Unknown"}"); } catch { }
+                MessageBox.Show($"Fatal Error:\n{ex?.Message}\n\nSee crash.log in %LocalAppData%\\IxraTix for details", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             };
             DispatcherUnhandledException += (s, args) =>
             {
-                try { System.IO.File.WriteAllText(crashLogPath, $"UI Thread Exception:\n{args.Exception}"); } catch { }
-                System.Windows.MessageBox.Show($"Error:\n{args.Exception.Message}\n\nSee crash.log in %LocalAppData%\\IxraTix for details", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                try { File.WriteAllText(crashLogPath, $"UI Thread Exception:\n{args.Exception}"); } catch { }
+                MessageBox.Show($"Error:\n{args.Exception.Message}\n\nSee crash.log in %LocalAppData%\\IxraTix for details", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 // Marking it handled keeps the app running after a UI-thread exception; the
                 // AppDomain handler above cannot stop termination.
                 args.Handled = true;
             };
 
             // Initialize services
-            DotNetEnv.Env.Load();
+            Env.Load();
             // Must follow Env.Load so values from the .env file are already in the environment.
             Settings = AppSettings.LoadFromEnvironment();
-            StateManager = new IxraTix.Core.State.StateManager();
+            StateManager = new StateManager();
             ProfileManager = new ProfileManager();
             InputHookService = new Win32InputHookService();
             WindowMonitorService = new Win32WindowMonitor();
@@ -277,7 +277,7 @@ namespace IxraTix.App
             TriggerEngine.ProcessMouseEvent(e.Button, false, held);
         }
 
-        private void OnHapticTriggered(object? sender, Core.Interfaces.HapticTriggeredEventArgs e)
+        private void OnHapticTriggered(object? sender, HapticTriggeredEventArgs e)
         {
             lock (_hapticLock)
             {
@@ -335,12 +335,12 @@ namespace IxraTix.App
             _ => VirtualKey.None
         };
 
-        private void OnPluginConnectionChanged(object? sender, Core.Interfaces.ConnectionStateChangedEventArgs e)
+        private void OnPluginConnectionChanged(object? sender, ConnectionStateChangedEventArgs e)
         {
             StateManager.UpdatePluginConnection(e.IsConnected);
         }
 
-        private void OnLicenseStateChanged(object? sender, Core.Interfaces.LicenseStateChangedEventArgs e)
+        private void OnLicenseStateChanged(object? sender, LicenseStateChangedEventArgs e)
         {
             StateManager.UpdateLicenseState(e.NewState, LicenseService.TrialDaysRemaining);
         }
@@ -353,9 +353,9 @@ namespace IxraTix.App
             InputHookService?.Stop();
             WindowMonitorService?.Stop();
             LicenseService?.StopHeartbeat();
-            ((IDisposable?)InputHookService)?.Dispose();
-            ((IDisposable?)WindowMonitorService)?.Dispose();
-            ((IDisposable?)HapticClient)?.Dispose();
+            InputHookService?.Dispose();
+            WindowMonitorService?.Dispose();
+            HapticClient?.Dispose();
             base.OnExit(e);
         }
 

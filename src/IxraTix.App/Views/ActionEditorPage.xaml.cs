@@ -24,7 +24,7 @@ namespace IxraTix.App.Views
         private TriggerType _triggerType;
         private VirtualKey _capturedKey;
         private IxraTix.Core.Interfaces.MouseButton? _capturedMouseButton;
-        private System.Threading.CancellationTokenSource? _holdTestCts;
+        private CancellationTokenSource? _holdTestCts;
         private bool _isHoldTesting;
         private bool _isUpdatingCooldown;
 
@@ -289,7 +289,7 @@ namespace IxraTix.App.Views
             // Only user changes to the pattern play a preview.
             if (_isInitializing) return;
             var patternName = HapticPatternCombo.SelectedValue as string;
-            if (patternName != null && !string.IsNullOrEmpty(patternName))
+            if (!string.IsNullOrEmpty(patternName))
             {
                 await TriggerHapticPreview();
             }
@@ -312,7 +312,7 @@ namespace IxraTix.App.Views
             _holdTestCts?.Cancel();
             // The token is copied into a local so the repeat loop keeps watching its own source
             // even after a later press replaces _holdTestCts.
-            _holdTestCts = new System.Threading.CancellationTokenSource();
+            _holdTestCts = new CancellationTokenSource();
             _isHoldTesting = true;
             var cancellationToken = _holdTestCts.Token;
 

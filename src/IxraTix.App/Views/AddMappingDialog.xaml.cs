@@ -60,7 +60,7 @@ namespace IxraTix.App.Views
             CaptureButton.Content = "Click to capture input";
             // Both captures are cleared so Add_Click cannot accept a key or button captured under
             // the other trigger type.
-            _capturedKey = 0;
+            _capturedKey = VirtualKey.None;
             _capturedMouseButton = null;
         }
 
@@ -76,8 +76,8 @@ namespace IxraTix.App.Views
         {
             if (!_isCapturing || _triggerType != TriggerType.Keyboard) return;
 
-            // WPF Key is converted to the Win32 virtual-key code and cast to VirtualKey; a value
-            // of 0 counts as "nothing captured" in Add_Click. Alt and F10 arrive as Key.System,
+            // WPF Key is converted to the Win32 virtual-key code and cast to VirtualKey; None
+            // counts as "nothing captured" in Add_Click. Alt and F10 arrive as Key.System,
             // with the pressed key in SystemKey.
             _capturedKey = (VirtualKey)KeyInterop.VirtualKeyFromKey(e.Key == Key.System ? e.SystemKey : e.Key);
             CaptureButton.Content = _capturedKey.ToString();
@@ -141,7 +141,7 @@ namespace IxraTix.App.Views
 
         private void Add_Click(object sender, RoutedEventArgs e)
         {
-            var hasInput = (_triggerType == TriggerType.Keyboard && _capturedKey != 0) ||
+            var hasInput = (_triggerType == TriggerType.Keyboard && _capturedKey != VirtualKey.None) ||
                           (_triggerType == TriggerType.MouseButton && _capturedMouseButton.HasValue);
 
             if (!hasInput)
@@ -152,8 +152,8 @@ namespace IxraTix.App.Views
                 return;
             }
 
-            // Only the field matching TriggerType holds a capture; the other stays 0 or null. The
-            // repeat interval is fixed at 100 ms.
+            // Only the field matching TriggerType holds a capture; the other stays None or null.
+            // The repeat interval is fixed at 100 ms.
             Mapping = new KeyMapping
             {
                 TriggerType = _triggerType,

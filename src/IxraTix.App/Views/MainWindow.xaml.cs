@@ -277,7 +277,7 @@ public partial class MainWindow : Window
             // ProductName can be null or empty. The fallback for "C:\Games\Foo.exe" is "Foo".
             var name = System.Diagnostics.FileVersionInfo.GetVersionInfo(dialog.SelectedPath).ProductName;
             if (string.IsNullOrEmpty(name)) 
-                name = System.IO.Path.GetFileNameWithoutExtension(dialog.SelectedPath);
+                name = Path.GetFileNameWithoutExtension(dialog.SelectedPath);
 
             var profile = App.ProfileManager.CreateProfile(dialog.SelectedPath, name);
             RefreshProfileList();
@@ -296,7 +296,7 @@ public partial class MainWindow : Window
     {
         if (_selectedProfile == null) return;
         
-        var button = sender as System.Windows.Controls.Button;
+        var button = sender as Button;
         // The row template binds Tag to the mapping Id.
         var mappingId = button?.Tag as string;
         
@@ -354,7 +354,7 @@ public partial class MainWindow : Window
         // TriggerOnHold changes.
         if (_selectedProfile == null || _isRefreshingMappings) return;
 
-        var checkbox = sender as System.Windows.Controls.CheckBox;
+        var checkbox = sender as CheckBox;
         var mappingId = checkbox?.Tag as string;
 
         if (mappingId != null)
@@ -510,11 +510,9 @@ public partial class MainWindow : Window
             }
             App.ProfileManager.UpdateProfile(profile);
             
-            newProfile = profile;
-            
             RefreshProfileList();
             // Matches by Id against the rebuilt list.
-            ProfileList.SelectedItem = ProfileList.Items.Cast<GameProfile>().FirstOrDefault(p => p.Id == newProfile.Id);
+            ProfileList.SelectedItem = ProfileList.Items.Cast<GameProfile>().FirstOrDefault(p => p.Id == profile.Id);
         }
     }
 
@@ -648,7 +646,7 @@ public partial class MainWindow : Window
     {
         // Disposed before shutdown so the icon does not stay in the notification area.
         TrayIcon.Dispose();
-        System.Windows.Application.Current.Shutdown();
+        Application.Current.Shutdown();
     }
 
     protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
